@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void ArrayCreatedHandler(object sender, ArrayCreatedArgs args);
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void AssemblyObjectCreatedHandler(object sender, AssemblyObjectCreatedArgs args);
+}

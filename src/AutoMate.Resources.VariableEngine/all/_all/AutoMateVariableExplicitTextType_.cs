@@ -1,0 +1,9 @@
+namespace AutoMate.VariableEngine
+{
+    public enum AutoMateVariableExplicitTextType
+    {
+        Auto,
+        Text,
+        Number,
+    }
+}

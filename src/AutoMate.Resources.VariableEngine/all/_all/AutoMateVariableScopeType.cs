@@ -1,0 +1,13 @@
+using System;
+namespace AutoMate.VariableEngine
+{
+    public enum AutoMateVariableScopeType
+    {
+        Undefined,
+        Environment,
+        System,
+        Constant,
+        Task,
+        Local,
+    }
+}

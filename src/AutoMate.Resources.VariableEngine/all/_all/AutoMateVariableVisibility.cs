@@ -1,0 +1,8 @@
+namespace AutoMate.VariableEngine
+{
+   public enum AutoMateVariableVisibility
+    {
+       Public,
+       Private
+   }
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void COMObjectCreatedHandler(object sender, COMObjectCreatedArgs args);
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void ClearDebugOutputHandler(object sender, ClearDebugOutputArgs args);
+}

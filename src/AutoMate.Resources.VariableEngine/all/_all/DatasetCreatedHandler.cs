@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void DatasetCreatedHandler(object sender, DatasetCreatedArgs args);
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void SessionCreatedHandler(object sender, SessionCreatedArgs args);
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void StructureCreatedHandler(object sender, StructureCreatedArgs args);
+}

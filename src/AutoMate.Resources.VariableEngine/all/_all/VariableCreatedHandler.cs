@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void VariableCreatedHandler(object sender, VariableCreatedArgs args);
+}

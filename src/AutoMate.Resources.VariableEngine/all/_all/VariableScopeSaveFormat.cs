@@ -1,0 +1,9 @@
+namespace AutoMate.VariableEngine
+{
+    public enum VariableScopeSaveFormat
+    {
+        Xml,
+        Json,
+        Stream
+    };
+}

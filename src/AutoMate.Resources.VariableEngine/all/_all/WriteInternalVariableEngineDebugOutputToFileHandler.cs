@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void WriteInternalVariableEngineDebugOutputToFileHandler(object sender, WriteInternalVariableEngineDebugOutputToFileArgs args);
+}

@@ -1,0 +1,4 @@
+namespace AutoMate.VariableEngine
+{
+    public delegate void WriteToDebugOutputHandler(object sender, WriteToDebugOutputArgs args);
+}
