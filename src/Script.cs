@@ -340,12 +340,12 @@ namespace AutoMate.VariableEngine
             {
                 if (System.Double.TryParse(value.ToString(), out double DblValue)) // Supports ScriptingOn and CrossPlatform
                 {
-                    theEntry.Properties.SetValue(DblValue, allowOverloadedType: false);
+                    theEntry.Properties.SetValue(DblValue, ignoreReadOnly: false);
                     return;
                 }
             }
             //3. Value seems valid or no exception was thrown; set the store's variable entry's value to the value being passed
-            theEntry.Properties.SetValue(value, allowOverloadedType: false);
+            theEntry.Properties.SetValue(value, ignoreReadOnly: false);
         }       
 
         protected override object GetVariableValue(String variableName, object[] args)
@@ -509,7 +509,7 @@ namespace AutoMate.VariableEngine
             if (String.Equals(MethodName, "AddVariable", StringComparison.InvariantCultureIgnoreCase))
             {
                 AssignCommonVariableProperties(args, out string variableName, out object variableValue, out VariableCatalogEntryParameters variableParameters, 9);
-                HostVariableCatalog.AddVariable(variableName, variableValue, variableParameters, Overwrite: true);
+                HostVariableCatalog.AddVariable(variableName, variableValue, variableParameters);
             }
             else if (String.Equals(MethodName, "AddArray"))
             {
@@ -527,7 +527,7 @@ namespace AutoMate.VariableEngine
                         if (dim3 > 0)
                             dims.Add(dim3);
                     }
-                    HostVariableCatalog.AddArray(variableName, dims: dims.ToArray(), parameters: variableParameters);
+                    HostVariableCatalog.AddArray(variableName, arrayBounds: dims.ToArray(), parameters: variableParameters);
                 }
                 else
                     throw new VariableEngineBadParameterCountException();

@@ -1,9 +1,6 @@
 using System;
 using System.Linq.Expressions;
 using AutoMate.Interpreter.API;
-using AutoMate.Utilities.ObjectVariables;
-using AutoMate.Utilities.Script.Runtime;
-using Automate.ExtendedFunctions;
 
 namespace AutoMate.VariableEngine
 {

@@ -11,6 +11,7 @@ namespace AutoMate.VariableEngine
     [KnownType(typeof(string[]))]
     [KnownType(typeof(DataSet))]
     [KnownType(typeof(object[]))]
+    [KnownType(typeof(VariableCatalog[]))]
     [DataContract(IsReference = false), Serializable]
     public class VariableCatalogEntryParameters :VariableProperties
     {
@@ -282,6 +283,7 @@ namespace AutoMate.VariableEngine
                     break;
 
                 case AutoMateVariableType.AssemblyObject:
+                case AutoMateVariableType.Session:
                     if (!objType.IsValueType)
                         correctValueTypeAssigned = true;
                     break;
@@ -334,7 +336,7 @@ namespace AutoMate.VariableEngine
                     BaseObject = null;
                 }
             }
-            else if(VariableType == AutoMateVariableType.AssemblyObject || VariableType == AutoMateVariableType.COMObject)
+            else if(VariableType == AutoMateVariableType.AssemblyObject || VariableType == AutoMateVariableType.COMObject || VariableType == AutoMateVariableType.Session)
             {
                 BaseObjectHolderForSerializer = BaseObject;
                 BaseObject = null;

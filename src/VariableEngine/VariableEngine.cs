@@ -6,12 +6,9 @@ using System.Text.RegularExpressions;
 using System.Data;
 using System.Linq;
 using System.Globalization;
-using WW10;
 using AutoMate.Interpreter.API;
 using AutoMate.VariableEngine.ActionSessions;
 using System.Collections.Concurrent;
-using EvaluateASTInterface;
-using WW10.ExpressionEvaluator;
 using System.Threading.Tasks;
 
 namespace AutoMate.VariableEngine

@@ -33,7 +33,7 @@ namespace AutoMate.VariableEngine
         static readonly string FunctionPattern = $"^{NamePattern}\\(({ParameterPattern}?|({ParameterPattern}{{1}}(,\\s*{ParameterPattern})*))\\)$";
 
         // full regex for an object
-        static readonly string ObjectPattern = $"^({NamePattern}\\.{{1}})*({NamePattern}{{1}})\\(({ParameterPattern}?|({ParameterPattern}{{1}}(,\\s*{ParameterPattern})*))\\)(\\.{{1}}{NamePattern})*$";
+        static readonly string ObjectPattern = $"^({NamePattern}\\.{{1}})*(({NamePattern}){{1}})\\(({ParameterPattern}?|({ParameterPattern}{{1}}(,\\s*{ParameterPattern})*))\\)(\\.{{1}}{NamePattern})*$";
 
         static readonly Regex RegexFunctionIdentifier = new Regex(FunctionPattern, RegexOptions.Compiled);
         static readonly Regex RegexObjectIdentifier = new Regex(ObjectPattern, RegexOptions.Compiled);
@@ -1043,7 +1043,7 @@ namespace AutoMate.VariableEngine
         {
             if (fieldNames != null && fieldNames.Any(string.IsNullOrEmpty))
             {
-                throw new VariableEngineInternalException("Missing field names");
+                throw new VariableEngineInternalException("Missing field names", null);
             }
             if(arrayBounds != null)
             {

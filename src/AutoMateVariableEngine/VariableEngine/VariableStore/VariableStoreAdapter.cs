@@ -438,7 +438,7 @@ namespace AutoMate.VariableEngine
             {
                 string curString = currentString + item.Properties.Name;
                 variableList.Add(curString, CreateVariablePropertiesOfType(item));
-                if(item.Properties.VariableType == AutoMateVariableType.Structure)
+                if(item.Properties.VariableType == AutoMateVariableType.Structure && item.Properties.BaseObject is VariableCatalog && !item.Properties.IsReferenceToCatalog)
                     RecurseVariableProperties((VariableCatalog)item.Properties.BaseObject, curString + ".", variableList);
             }
         }
