@@ -156,7 +156,7 @@ namespace AutoMate.VariableEngine
                 //
                 // Check to see if this variable is one of the reserved properties.
                 //
-                int rdpIndex = Array.FindIndex(DatasetPropertyNames, t => t.IndexOf(name, StringComparison.CurrentCultureIgnoreCase) >= 0);
+                int rdpIndex = Array.FindIndex(DatasetPropertyNames, t => string.Equals(t, name, StringComparison.CurrentCultureIgnoreCase));
                 if (rdpIndex >= 0)
                     {
                     throw new VariableEngineVariableIsReadOnlyException(name);
