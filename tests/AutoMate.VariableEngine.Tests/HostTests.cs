@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AutoMate.Interpreter.API;
 using AutoMate.VariableEngine;
 using AutoMate.VariableEngine.ActionSessions;
 using Xunit;
@@ -52,18 +51,8 @@ namespace AutoMate.VariableEngine.Tests
             Assert.Throws<VariableEngineSyntaxErrorException>(() => Engine.InvokeExtendedFunction("Nope"));
             Assert.Throws<VariableEngineSyntaxErrorException>(() => Engine.InvokeExtendedFunction("Concatenate", new object[] { "a" }));
             Assert.Throws<VariableEngineSyntaxErrorException>(() => Engine.InvokeExtendedFunction("GetMachineName", new object[] { "a" }));
+            Assert.Throws<VariableEngineOperatorOperandMismatchException>(() => Engine.InvokeExtendedFunction("Concatenate", new object[] { new object(), "b" }));
             Assert.Throws<VariableEngineVarDoesNotExistException>(() => Engine.EvaluateExpression("Concatenate(nobody, \"!\")"));
-        }
-
-        [Fact]
-        public void TheStepErrorIsReadAsAMError()
-        {
-            var engine = new VariableEngine(null, null, null, new StepErrorData(new StepError(42, "boom")), true, 1033);
-            engine.Initialize();
-
-            Assert.Equal("42", engine.EvaluateExpression("AMError.Number"));
-            Assert.Equal("boom", engine.EvaluateAutoMateExpression("%AMError.Text%"));
-            engine.Shutdown();
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace AutoMate.VariableEngine.Tests
             Engine.CreateStructure("s", new[] { "f" }, null, new VariableCatalogEntryParameters());
             Engine.CreateStructure("grid", new[] { "f" }, new[] { 2, 2 }, new VariableCatalogEntryParameters());
             Engine.CreateDataset("ds", new[] { "c" }, new[,] { { "x", "y" } });
-            Engine.CreateSessionVariable("sess", new object(), new VariableCatalogEntryParameters());
+            Engine.CreateSessionVariable("sess", new MemoryStream(), new VariableCatalogEntryParameters());
             Engine.SetVariableValue("a1(1)", "one");
             Engine.SetVariableValue("a3(1,0,1)", "three");
             Engine.SetVariableValue("s.f", "field");

@@ -120,11 +120,13 @@ namespace AutoMate.VariableEngine.Tests
         }
 
         [Fact]
-        public void TheStepErrorIsReadButNotWrittenInScripts()
+        public void TheStepErrorIsReadButNotWritten()
         {
             var engine = new VariableEngine(null, null, null, new StepErrorData(new StepError(42, "boom")), true, 1033);
             engine.Initialize();
 
+            Assert.Equal("42", engine.EvaluateExpression("AMError.Number"));
+            Assert.Equal("boom", engine.EvaluateAutoMateExpression("%AMError.Text%"));
             Assert.Equal("43", engine.EvaluateExpression("AMError.Number + 1"));
             Assert.Contains("AMError.Number", Assert.Throws<VariableEngineVariableIsReadOnlyException>(() => engine.ExecuteExpression("AMError.Number = 5")).Message);
             Assert.Throws<VariableEngineVarDoesNotExistException>(() => engine.ExecuteExpression("AMError.Nope = 5"));
