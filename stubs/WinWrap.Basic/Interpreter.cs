@@ -238,9 +238,7 @@ namespace WinWrap.Basic
                     SetMember(Evaluate(member.Target, frame), member.Name, value);
                     break;
                 case Apply apply:
-                    object container = apply.Target is MemberRef containerMember
-                        ? Member(Evaluate(containerMember.Target, frame), containerMember.Name, null)
-                        : Evaluate(apply.Target, frame);
+                    object container = Evaluate(apply.Target, frame);
                     int[] indexes = apply.Args.Select(a => Conversions.ToInteger(Evaluate(a, frame))).ToArray();
                     if (container is Array array) array.SetValue(Convert(value, array.GetType().GetElementType()), indexes);
                     else if (container is IList list && indexes.Length == 1) list[indexes[0]] = value;

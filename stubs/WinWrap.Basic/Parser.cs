@@ -300,9 +300,15 @@ namespace WinWrap.Basic
 
         private Node ParseNegation()
         {
-            if (!IsOp("-")) return ParsePower();
+            return ParseMinus(ParsePower);
+        }
+
+        /// <summary>Any number of unary minus signs before what operand reads.</summary>
+        private Node ParseMinus(Func<Node> operand)
+        {
+            if (!IsOp("-")) return operand();
             _position++;
-            return new Unary { Op = "-", Operand = ParseNegation() };
+            return new Unary { Op = "-", Operand = ParseMinus(operand) };
         }
 
         private Node ParsePower()
@@ -311,16 +317,9 @@ namespace WinWrap.Basic
             while (IsOp("^"))
             {
                 _position++;
-                left = new Binary { Op = "^", Left = left, Right = ParseExponent() };
+                left = new Binary { Op = "^", Left = left, Right = ParseMinus(ParsePostfix) };
             }
             return left;
-        }
-
-        private Node ParseExponent()
-        {
-            if (!IsOp("-")) return ParsePostfix();
-            _position++;
-            return new Unary { Op = "-", Operand = ParseExponent() };
         }
 
         private Node ParsePostfix()
