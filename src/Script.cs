@@ -680,7 +680,7 @@ namespace AutoMate.VariableEngine
             DateTime retval;
             try
             {
-                retval = DateTime.ParseExact(DateTimeString, "MM/dd/yyyy HH:mm:ss", null);
+                retval = DateTime.ParseExact(DateTimeString, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

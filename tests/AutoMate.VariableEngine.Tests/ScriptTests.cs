@@ -66,21 +66,31 @@ namespace AutoMate.VariableEngine.Tests
         public void ScriptsCreateVariablesThroughTheVariableObject()
         {
             Engine.CreateAssemblyReferenceVariable("table", new DataSet(), new VariableCatalogEntryParameters());
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
 
-            Engine.ExecuteScript("Sub Main\r\n" +
-                "AddVariable \"nv\", \"hello\", \"\", 0, 1, False, False, True, False\r\n" +
-                "AddArray \"na\", \"\", \"\", 0, 2, False, False, True, False, 3, 2, 0\r\n" +
-                "AddStructure \"ns\", \"\", \"a,b\", 2, 0, 0, False, False, True, False, False\r\n" +
-                "AddDataset \"nd\", table, \"\", False, False, True, False, False, False, \"01/02/2024 10:00:00\", 0, \"\", \"\"\r\n" +
-                "na(2, 1) = 4\r\n" +
-                "ns(1).b = \"B\"\r\n" +
-                "End Sub");
+            try
+            {
+                Engine.ExecuteScript("Sub Main\r\n" +
+                    "AddVariable \"nv\", \"hello\", \"\", 0, 1, False, False, True, False\r\n" +
+                    "AddArray \"na\", \"\", \"\", 0, 2, False, False, True, False, 3, 2, 0\r\n" +
+                    "AddStructure \"ns\", \"\", \"a,b\", 2, 0, 0, False, False, True, False, False\r\n" +
+                    "AddDataset \"nd\", table, \"\", False, False, True, False, False, False, \"01/02/2024 10:00:00\", 0, \"\", \"\"\r\n" +
+                    "na(2, 1) = 4\r\n" +
+                    "ns(1).b = \"B\"\r\n" +
+                    "End Sub");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
 
             Assert.Equal("hello", Engine.EvaluateExpression("nv"));
             Assert.Equal(2, Engine.GetArrayDimensions("na"));
             Assert.Equal("5", Engine.EvaluateExpression("na(2, 1) + 1"));
             Assert.Equal("B", Engine.EvaluateExpression("ns(1).b"));
             Assert.Equal("0", Engine.EvaluateExpression("nd.TotalRows"));
+            Assert.Equal(new System.DateTime(2024, 1, 2, 10, 0, 0), Engine.EvaluateExpressionObjectResult("nd.ExecutionDate"));
         }
 
         [Fact]
