@@ -1447,7 +1447,7 @@ namespace AutoMate.VariableEngine
             if (String.IsNullOrWhiteSpace(variablePath))
                 throw new VariableEngineBadVarNameException(variablePath);
 
-            m_VariableStoreAdapter.SetVariableValueObject(variablePath, value, AutoMateVariableScopeType.Undefined);
+            m_VariableStoreAdapter.SetVariableValueObject(variablePath, value, scope);
         }
 
         /// <summary>

@@ -24,6 +24,11 @@ namespace AutoMate.VariableEngine.Tests
             Assert.Equal("7", Engine.GetVariableValueAsString("n"));
             Assert.True(Engine.VariableExists("n"));
             Assert.False(Engine.VariableExists("missing"));
+
+            Engine.CreateTaskVariable("who", "Mars", new VariableCatalogEntryParameters());
+            Engine.UpdateVariableValue("who", "Venus", AutoMateVariableScopeType.Task);
+            Assert.Equal("Venus", Engine.GetVariableValueObject("who", AutoMateVariableScopeType.Task));
+            Assert.Equal("Earth", Engine.GetVariableValueString("who"));
         }
 
         [Fact]
