@@ -165,10 +165,11 @@ namespace AutoMate.VariableEngine
         {
             InstantiateVariableStoreAdapter(m_Interfaces);
 
+            m_SessionManager = new ActionSessionManager();
             if (m_SessionManagers.Count == 0)
-                m_SessionManagers.Add(new ActionSessionManager());
+                m_SessionManagers.Add(m_SessionManager);
             else
-                m_SessionManagers.Insert(0, new ActionSessionManager());
+                m_SessionManagers.Insert(0, m_SessionManager);
         }
 
         private void InstantiateVariableStoreAdapter(CallbackInterfaceGroup interfaces)
@@ -187,7 +188,7 @@ namespace AutoMate.VariableEngine
             if (m_VariableStoreAdapter.VariableStoreAdapterDebugCallback != null) m_VariableStoreAdapter.VariableStoreAdapterDebugCallback = null;
 
             // clean up action session manager
-            m_SessionManagers.Clear();
+            m_SessionManagers.Remove(m_SessionManager);
         }
 
         public event OnExecuteAMLFunctionHandler OnExecuteAMLFunction;
@@ -264,7 +265,7 @@ namespace AutoMate.VariableEngine
 
         public void AddActionSession(String ActionName, uint StepNumber, ActionSession anActionSession)
         {
-            m_SessionManagers[0].AddActionSession(ActionName, StepNumber, anActionSession);
+            m_SessionManager.AddActionSession(ActionName, StepNumber, anActionSession);
         }
 
         public bool DoesActionSessionExist(String ActionName, String SessionName)
@@ -281,7 +282,7 @@ namespace AutoMate.VariableEngine
 
         public bool RemoveActionSession(String ActionName, String SessionName)
         {
-            return m_SessionManagers[0].RemoveActionSession(ActionName, SessionName);
+            return m_SessionManager.RemoveActionSession(ActionName, SessionName);
         }
 
         public ActionSession RetrieveActionSession(String ActionName, String SessionName)
@@ -298,7 +299,7 @@ namespace AutoMate.VariableEngine
 
         public void RemoveActionSession(String ActionName, ActionSession anActionSession)
         {
-            m_SessionManagers[0].RemoveActionSession(ActionName, anActionSession);
+            m_SessionManager.RemoveActionSession(ActionName, anActionSession);
         }
 
         #endregion
@@ -306,6 +307,7 @@ namespace AutoMate.VariableEngine
         #region Variable Management Events
 
         internal static List<ActionSessionManager> m_SessionManagers = new List<ActionSessionManager>(); 
+        private ActionSessionManager m_SessionManager;
 
         //Generate the dataset from the two dimensional array
         private DataSet GenerateDatasetFromArrays(String[] columnNames, String[,] columnValues)

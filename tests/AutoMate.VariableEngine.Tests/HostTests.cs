@@ -16,8 +16,10 @@ namespace AutoMate.VariableEngine.Tests
         public void ActionSessionsAreAddedFoundAndRemoved()
         {
             var session = new NamedSession("s1");
+            var other = NewEngine();
             Engine.AddActionSession("act", 1, session);
             Engine.AddActionSession("act", 2, new NamedSession("s2"));
+            other.Shutdown();
 
             Assert.True(Engine.DoesActionSessionExist("act", "s1"));
             Assert.Same(session, Engine.RetrieveActionSession("act", "s1"));
