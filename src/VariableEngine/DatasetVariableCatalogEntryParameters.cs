@@ -28,7 +28,7 @@ namespace AutoMate.VariableEngine
 
         public DatasetVariableCatalogEntryParameters(String datasetName, DatasetVariableCatalogEntryParameters source) : base(source)
         {
-            Name = source.Name;
+            Name = datasetName;
             Cached = source.Cached;
             ExecutionDate = source.ExecutionDate;
             RowsAffected = source.RowsAffected;

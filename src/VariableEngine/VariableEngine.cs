@@ -525,7 +525,7 @@ namespace AutoMate.VariableEngine
                 {
                     foreach (DataColumn column in theDataset.Tables[0].Columns) columnNames.Add(column.ColumnName);
                 }
-                RaiseOnDatasetCreated(new DatasetVariableCatalogEntryParameters(name, parameters), columnNames.ToArray());
+                RaiseOnDatasetCreated(new DatasetVariableCatalogEntryParameters(varName, parameters), columnNames.ToArray());
             }             
         }
 
@@ -587,7 +587,7 @@ namespace AutoMate.VariableEngine
             {
                 foreach (DataColumn column in theDataset.Tables[0].Columns) columnNames.Add(column.ColumnName);
             }
-            RaiseOnDatasetCreated(new DatasetVariableCatalogEntryParameters(name, parameters), columnNames.ToArray());
+            RaiseOnDatasetCreated(new DatasetVariableCatalogEntryParameters(varName, parameters), columnNames.ToArray());
         }
 
         // only applies to existing shared Datasets that do not have any rows and are thus "empty".
