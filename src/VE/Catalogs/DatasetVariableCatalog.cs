@@ -82,7 +82,6 @@ namespace AutoMate.VariableEngine
             base(name)
             {
             Properties = new DatasetVariableCatalogEntryParameters(name, theProperties);
-            Properties.Name = name;
             Initialize(datasetToHost);
             }
 
