@@ -660,7 +660,7 @@ namespace AutoMate.VariableEngine
                 if (varPropertyOfTypeArray != null)
                 {
                     // classification as 'shared' is no guarantee the variable is really shared e.g. it could be a manually created entry
-                    if (varPropertyOfTypeArray.IsSharedVariable && varPropertyOfTypeArray.Dims.Rank == 1 && varPropertyOfTypeArray.Dims[0] == 0)
+                    if (varPropertyOfTypeArray.IsSharedVariable && (varPropertyOfTypeArray.Dims == null || varPropertyOfTypeArray.Dims.Rank == 1 && varPropertyOfTypeArray.Dims[0] == 0))
                     {
                         // removes the existing shared variable. note, other callbacks may need to be triggered afterwards
                         return m_VariableStoreAdapter.RemoveVariable(name, AutoMateVariableScopeType.Task);

@@ -25,11 +25,13 @@ namespace AutoMate.VariableEngine.Tests
         {
             Engine.CreateEmptySharedDataset("sd");
             Engine.CreateEmptySharedArray("sa");
+            Engine.CreateSharedArray("sn", (System.Array)null, new VariableCatalogEntryParameters());
 
             Engine.CreateDataset("sd", new[] { "c" }, new[,] { { "v" } });
             Engine.CreateArray("sa", new[] { 4 });
+            Engine.CreateArray("sn", new[] { 2 });
 
-            foreach (var name in new[] { "sd", "sa" })
+            foreach (var name in new[] { "sd", "sa", "sn" })
             {
                 var properties = Engine.GetVariablePropertiesForVariableName(name, AutoMateVariableScopeType.Task);
                 Assert.True(properties.IsSharedVariable);
