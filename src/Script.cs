@@ -819,20 +819,20 @@ namespace AutoMate.VariableEngine
                     Dims[i] = theArray.GetLength(i);
                 }
 
-                string Test = theArray.GetType().Name;
-                if (Test.StartsWith("VariableCatalog["))
+                string arrayTypeName = theArray.GetType().Name;
+                if (arrayTypeName.StartsWith("VariableCatalog["))
                 {
                     IsStructures = true; 
                 }
-                else if (Test.StartsWith("String["))
+                else if (arrayTypeName.StartsWith("String["))
                 {
                     IsStrings = true;
                 }
-                else if (Test.StartsWith("Object["))
+                else if (arrayTypeName.StartsWith("Object["))
                 {
                     IsObjects = true; 
                 }
-                else if (Test.StartsWith("Double["))
+                else if (arrayTypeName.StartsWith("Double["))
                 {
                     IsDoubles = true; 
                 }

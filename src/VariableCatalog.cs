@@ -489,8 +489,8 @@ namespace AutoMate.VariableEngine
                 VariableCatalogEntry valueContainer;
                 if (_variables.TryGetValue(name, out valueContainer))
                     {
-                    DatasetVariableCatalog deVariableCatalog = valueContainer.Properties.BaseObject as DatasetVariableCatalog;
-                    return deVariableCatalog != null ? deVariableCatalog.HostedDataset : null;
+                    DatasetVariableCatalog datasetCatalog = valueContainer.Properties.BaseObject as DatasetVariableCatalog;
+                    return datasetCatalog != null ? datasetCatalog.HostedDataset : null;
                     }
 
                 throw new VariableEngineVarDoesNotExistException(name);

@@ -324,12 +324,12 @@ namespace AutoMate.VariableEngine
                         MultiDimArrayToSerializeDims[i] = objArray.GetUpperBound(i) + 1;
 
                     MultiDimArrayToSerialize = Array.CreateInstance(arrayType, objArray.Length);
-                    Int32 indexForMulitDimArray = 0;
+                    Int32 indexForMultiDimArray = 0;
 
                     foreach (Object obj in objArray)
                     {
-                        MultiDimArrayToSerialize.SetValue(obj, indexForMulitDimArray);
-                        indexForMulitDimArray++;
+                        MultiDimArrayToSerialize.SetValue(obj, indexForMultiDimArray);
+                        indexForMultiDimArray++;
                     }
 
                     BaseObjectHolderForSerializer = BaseObject;
@@ -360,47 +360,47 @@ namespace AutoMate.VariableEngine
                 Type arrayType = Type.GetType(SerializedArrayType);
                 
 
-                var factorArray = Array.CreateInstance(arrayType, MultiDimArrayToSerializeDims);
+                var restoredArray = Array.CreateInstance(arrayType, MultiDimArrayToSerializeDims);
 
-                if (factorArray.Rank == 2)
+                if (restoredArray.Rank == 2)
                 {
                     int indexForSingleDimArray = 0;
                     Int32[] indexes = new Int32[2];
-                    for (int i = 0; i <= factorArray.GetUpperBound(0); i++)
+                    for (int i = 0; i <= restoredArray.GetUpperBound(0); i++)
                     {
-                        for (int j = 0; j <= factorArray.GetUpperBound(1); j++)
+                        for (int j = 0; j <= restoredArray.GetUpperBound(1); j++)
                         {
                             indexes[0] = i;
                             indexes[1] = j;
 
                             var resultingObject = objMultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
-                            factorArray.SetValue(resultingObject, indexes);
+                            restoredArray.SetValue(resultingObject, indexes);
                             indexForSingleDimArray++;
                         }
                     }
                 }
-                else if(factorArray.Rank == 3)
+                else if(restoredArray.Rank == 3)
                 {
                     int indexForSingleDimArray = 0;
                     Int32[] indexes = new Int32[3];
-                    for (int i = 0; i <= factorArray.GetUpperBound(0); i++)
+                    for (int i = 0; i <= restoredArray.GetUpperBound(0); i++)
                     {
-                        for (int j = 0; j <= factorArray.GetUpperBound(1); j++)
+                        for (int j = 0; j <= restoredArray.GetUpperBound(1); j++)
                         {
-                            for (int k = 0; k <= factorArray.GetUpperBound(2); k++) { 
+                            for (int k = 0; k <= restoredArray.GetUpperBound(2); k++) { 
                                 indexes[0] = i;
                                 indexes[1] = j;
                                 indexes[2] = k;
 
                                 var resultingObject = objMultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
-                                factorArray.SetValue(resultingObject, indexes);
+                                restoredArray.SetValue(resultingObject, indexes);
                                 indexForSingleDimArray++;
                             }
                         }
                     }
                 }
 
-                BaseObject = factorArray;
+                BaseObject = restoredArray;
             }
             else if (BaseObject != null && BaseObject.GetType().IsArray)
             {

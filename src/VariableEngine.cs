@@ -321,13 +321,13 @@ namespace AutoMate.VariableEngine
                 table.Columns.Add(columnName);
             }
 
-            for (int columnIndex = 0; columnIndex < columnValues.GetLength(1); columnIndex++)
+            for (int rowIndex = 0; rowIndex < columnValues.GetLength(1); rowIndex++)
             {
                 var row = table.Rows.Add();               
 
-                for (int columnValuesIndex = 0; columnValuesIndex < columnValues.GetLength(0); columnValuesIndex++)
+                for (int columnIndex = 0; columnIndex < columnValues.GetLength(0); columnIndex++)
                 {
-                    row[columnValuesIndex] = columnValues[columnValuesIndex, columnIndex];
+                    row[columnIndex] = columnValues[columnIndex, rowIndex];
                 }
             }
 
@@ -1091,7 +1091,7 @@ namespace AutoMate.VariableEngine
             }
 
             var strBuilder = new StringBuilder();
-            var inQuotes = false;
+            var inExpression = false;
 
             var exprBuilder = new StringBuilder();
             var length = value.Length;
@@ -1105,7 +1105,7 @@ namespace AutoMate.VariableEngine
                     // escaped '%%'
                     if (length > i + 1 && value[i + 1] == '%')
                     {
-                        if (inQuotes) exprBuilder.Append("%");
+                        if (inExpression) exprBuilder.Append("%");
                         else strBuilder.Append("%");
 
                         i++; // move further
@@ -1113,9 +1113,9 @@ namespace AutoMate.VariableEngine
                     else
                     {
                         // closing '%'                  
-                        if (inQuotes)
+                        if (inExpression)
                         {
-                            inQuotes = false;
+                            inExpression = false;
 
                             var expression = exprBuilder.ToString();
                             if (String.IsNullOrWhiteSpace(expression)) throw new VariableEngineSyntaxErrorException("Invalid expression", null);
@@ -1124,17 +1124,17 @@ namespace AutoMate.VariableEngine
                             exprBuilder.Clear();
                         }
                         // opening '%'
-                        else inQuotes = true;
+                        else inExpression = true;
                     }
                 }
                 else
                 {
-                    if (inQuotes) exprBuilder.Append(c);
+                    if (inExpression) exprBuilder.Append(c);
                     else strBuilder.Append(c);
                 }
             }
 
-            if (inQuotes) throw new VariableEngineSyntaxErrorException("Invalid expression", null);
+            if (inExpression) throw new VariableEngineSyntaxErrorException("Invalid expression", null);
 
             return strBuilder.ToString();
         }

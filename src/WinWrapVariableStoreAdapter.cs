@@ -604,15 +604,15 @@ namespace AutoMate.VariableEngine
             try
             {
                 // Replace the starting "Sub Main" declaration, which is sometimes misinterpreted as a function.
-                myFunctionSubScripts = RegisterScriptMethod(script, true, out string subScrptName);
+                myFunctionSubScripts = RegisterScriptMethod(script, true, out string functionSubScriptName);
                 // Locate the script "function"
-                SubScriptName = "*" + subScrptName;
+                SubScriptName = "*" + functionSubScriptName;
 
                 // CC-1583 Another complex mechanism to avoid New calls
                 if (myFunctionSubScripts != null)
                 {
                     // The "method" we wrote into the module text binds when called
-                    myFunctionSubScripts.Call(subScrptName);
+                    myFunctionSubScripts.Call(functionSubScriptName);
                 }
                 else
                 {
