@@ -587,9 +587,7 @@ namespace AutoMate.VariableEngine
             {
             string indentString = GetGraphStructureIndentString(Level);
 
-            StringBuilder stringBuilder;
-
-            stringBuilder = new StringBuilder(CurrentString);
+            StringBuilder stringBuilder = new StringBuilder(CurrentString);
 
             if (Count == 0)
                 {
@@ -628,7 +626,7 @@ namespace AutoMate.VariableEngine
                         else if (variableEntry.Properties.BaseObject.GetType() == typeof(VariableCatalog) )
                             {
                             VariableCatalog varCat = (VariableCatalog)variableEntry.Properties.BaseObject;
-                            if ((object)varCat == (object)this)
+                            if (varCat == this)
                                 {
                                 stringBuilder.AppendLine(String.Format("{0}  Reference to self - skipped",indentString));
                                 continue;
@@ -690,9 +688,7 @@ namespace AutoMate.VariableEngine
                     }
                 }
 
-            var rv = stringBuilder.ToString();
-
-            return rv;
+            return stringBuilder.ToString();
             }
 
         public void SetVariableNamesToDeserialize(List<string> variableNames)

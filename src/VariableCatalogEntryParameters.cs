@@ -62,7 +62,7 @@ namespace AutoMate.VariableEngine
                 switch (TextType)
                 {
                     case AutoMateVariableExplicitTextType.Auto:
-                        BaseObject = initialValue is string ? ((string)initialValue).ToString() : null;
+                        BaseObject = initialValue is string ? (string)initialValue : null;
                         break;
                     case AutoMateVariableExplicitTextType.Text:
                         BaseObject = String.Empty;
@@ -91,7 +91,7 @@ namespace AutoMate.VariableEngine
             if (!(BaseObject != null && BaseObject.GetType().IsArray) || indexes == null)
                 throw new VariableEngineBadTypeException("Variable \"" + Name + "\" is not an array");
 
-            Array objArray = ((Array)BaseObject);
+            Array objArray = (Array)BaseObject;
 
             try
             {
@@ -196,7 +196,7 @@ namespace AutoMate.VariableEngine
                         var arrayHolder = theNewValue as AutoMateArrayDynamicObject;
                         if (arrayHolder != null)
                         {
-                            theNewValue = (Array)arrayHolder.ToType(typeof(Array), null);
+                            theNewValue = arrayHolder.ToType(typeof(Array), null);
                             correctValueTypeAssigned = true;
                         }
                     }
@@ -246,7 +246,7 @@ namespace AutoMate.VariableEngine
 
                         if (variableDynamicObject != null)
                         {
-                            theNewValue = (VariableCatalog)variableDynamicObject.ToType(typeof(VariableCatalog), null);
+                            theNewValue = variableDynamicObject.ToType(typeof(VariableCatalog), null);
                             correctValueTypeAssigned = true;
                         }
                         else if (objType.IsArray)
@@ -356,7 +356,6 @@ namespace AutoMate.VariableEngine
         {
             if (MultiDimArrayToSerialize != null)
             {
-                Array objMultiDimArrayToSerialize = MultiDimArrayToSerialize;
                 Type arrayType = Type.GetType(SerializedArrayType);
                 
 
@@ -373,7 +372,7 @@ namespace AutoMate.VariableEngine
                             indexes[0] = i;
                             indexes[1] = j;
 
-                            var resultingObject = objMultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
+                            var resultingObject = MultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
                             restoredArray.SetValue(resultingObject, indexes);
                             indexForSingleDimArray++;
                         }
@@ -392,7 +391,7 @@ namespace AutoMate.VariableEngine
                                 indexes[1] = j;
                                 indexes[2] = k;
 
-                                var resultingObject = objMultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
+                                var resultingObject = MultiDimArrayToSerialize.GetValue(indexForSingleDimArray);
                                 restoredArray.SetValue(resultingObject, indexes);
                                 indexForSingleDimArray++;
                             }
@@ -421,13 +420,6 @@ namespace AutoMate.VariableEngine
                     else
                         throw new Exception("Array not supported for deserialization");
 
-
-                    // Get the total number of elements in the original array
-                    int totalElements = 1;
-                    for (int i = 0; i < origArray.Rank; i++)
-                    {
-                        totalElements *= origArray.GetLength(i);
-                    }
 
                     // Calculate the indices for each dimension
                     int[] indices = new int[newArray.Rank];

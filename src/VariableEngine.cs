@@ -741,8 +741,7 @@ namespace AutoMate.VariableEngine
 
                 // create a new array with the new dimensions
                 // then copy any values that are now out of bounds
-                Array newArray;
-                newArray = Array.CreateInstance(theArray.GetType().GetElementType() ?? typeof(object), dimensions.ToArray());
+                Array newArray = Array.CreateInstance(theArray.GetType().GetElementType() ?? typeof(object), dimensions.ToArray());
 
                 switch (theArray.Rank)
                 {
@@ -1403,11 +1402,11 @@ namespace AutoMate.VariableEngine
                 if (name.StartsWith(localScope))
                 {
                     String varName = name.Substring(localScope.Length, name.Length - localScope.Length);
-                    return (System.Data.DataSet)m_VariableStoreAdapter.GetDatasetVariableValue(varName, AutoMateVariableScopeType.Local);
+                    return m_VariableStoreAdapter.GetDatasetVariableValue(varName, AutoMateVariableScopeType.Local);
                 }
             }
 
-            return (System.Data.DataSet)m_VariableStoreAdapter.GetDatasetVariableValue(name, AutoMateVariableScopeType.Undefined);
+            return m_VariableStoreAdapter.GetDatasetVariableValue(name, AutoMateVariableScopeType.Undefined);
         }
 
         /// <summary>
@@ -1432,7 +1431,7 @@ namespace AutoMate.VariableEngine
             // if string automate subst % variables
             if ((value as String)?.StartsWith("%") == true && (value as String)?.EndsWith("%") == true)
             {
-                value = EvaluateAutoMateExpression((value as String));
+                value = EvaluateAutoMateExpression(value as String);
             }
 
             m_VariableStoreAdapter.SetVariableValueObject(variablePath, value, AutoMateVariableScopeType.Undefined);

@@ -387,7 +387,7 @@ namespace AutoMate.VariableEngine
                         {
                             int[] curIndexes = this.ExtractIndexes(sections[i]);
                             if (curIndexes != null && curIndexes.Length == 1)
-                                curDataset.SetCurrentRow((int)(curIndexes[0]));
+                                curDataset.SetCurrentRow(curIndexes[0]);
                         }
                     }
                     else
@@ -755,7 +755,7 @@ namespace AutoMate.VariableEngine
         public void AddFunctionReference(string functionName, AutoMateVariableVisibility visibility)
         {
             VariableCatalogEntryParameters parameters = new VariableCatalogEntryParameters();
-            parameters.PublicToSubtasks = (visibility == AutoMateVariableVisibility.Public) ? true : false;
+            parameters.PublicToSubtasks = visibility == AutoMateVariableVisibility.Public;
             HostVariableStore.VariableCatalogByScope(AutoMateVariableScopeType.Task).AddVariableOfType(functionName, null, parameters, AutoMateVariableType.FunctionReference, true);
         }
 

@@ -513,9 +513,7 @@ namespace AutoMate.VariableEngine
             }
 
 
-            WinWrap.Basic.Module myFunctionSubScripts = null;
-            myFunctionSubScripts = WinWrapEngine.ModuleInstance(SubRef, false);
-            return myFunctionSubScripts;
+            return WinWrapEngine.ModuleInstance(SubRef, false);
         }
 
         public override bool CheckExpressionSyntax(string Expression, out string ExtendedErrorText)
@@ -728,7 +726,7 @@ namespace AutoMate.VariableEngine
                         throw new VariableEngineSyntaxErrorException(WinWrapEngine.Error.Text, null);
 
                     // CC-2418: Remove source code line and character information to better hide this from the customer.
-                    string ErrMessage = Regex.Replace(ExecuteException.Message, @"\[.*", String.Empty).Trim(); ;
+                    string ErrMessage = Regex.Replace(ExecuteException.Message, @"\[.*", String.Empty).Trim();
 
                     throw new VariableEngineInternalException("Script execution exception: " + ErrMessage, ExecuteException);
                 }
@@ -1049,8 +1047,7 @@ namespace AutoMate.VariableEngine
             {
                 if (arrayBounds.Length > 3)
                 {
-                    var ex = new VariableEngineBadParameterCountException();
-                    throw ex;
+                    throw new VariableEngineBadParameterCountException();
                 }
                 var trimNulls = new List<int>();
                 if (arrayBounds.Length != 0 && arrayBounds[0] > 0)
