@@ -360,7 +360,7 @@ namespace AutoMate.VariableEngine
 
         protected override object GetVariableValue(String variableName, VariableCatalogEntry variableEntry, VariableCatalog scopedCatalog, object[] args)
         {
-            if (args.Length > 3)//If more than 3 dimensions passed, throw exception since vArrays and vCatalog do not support more than 3 dims
+            if (args.Length > VariableEngine.ArrayMaxDimLength)//If more than 3 dimensions passed, throw exception since vArrays and vCatalog do not support more than 3 dims
                 throw new VariableEngineInvalidArgumentException();// Dims of value does not match actual variable catalog sub catalogs
 
             //1. If this variable refers to a dataset, then return the dataset dynamic object

@@ -273,7 +273,7 @@ namespace AutoMate.VariableEngine
                 if (parameters.VariableType == AutoMateVariableType.Array)
                     {
                     Array initialValueAsArray = (Array)initialValue;
-                    if (initialValueAsArray.Rank > 3)
+                    if (initialValueAsArray.Rank > VariableEngine.ArrayMaxDimLength)
                         throw new VariableEngineValueOutOfRangeException(initialValueAsArray.Rank, 1, 3);
                     }
 

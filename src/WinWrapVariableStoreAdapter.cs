@@ -954,7 +954,7 @@ namespace AutoMate.VariableEngine
 
         public override void CreateArray(string name, Int32[] arrayBounds, VariableCatalogEntryParameters parameters)
         {
-            if (arrayBounds.Length > 3)
+            if (arrayBounds.Length > VariableEngine.ArrayMaxDimLength)
             {
                 throw new VariableEngineValueOutOfRangeException(arrayBounds.Length, 1, 3);
             }
@@ -991,7 +991,7 @@ namespace AutoMate.VariableEngine
                 parameters.VariableType = AutoMateVariableType.Array;
             if (array != null && array.Rank > 0)
             {
-                if (array.Rank > 3)
+                if (array.Rank > VariableEngine.ArrayMaxDimLength)
                 {
                     throw new VariableEngineValueOutOfRangeException(array.Rank, 1, 3);
                 }
@@ -1045,7 +1045,7 @@ namespace AutoMate.VariableEngine
             }
             if(arrayBounds != null)
             {
-                if (arrayBounds.Length > 3)
+                if (arrayBounds.Length > VariableEngine.ArrayMaxDimLength)
                 {
                     throw new VariableEngineBadParameterCountException();
                 }
