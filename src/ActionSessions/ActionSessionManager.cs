@@ -80,8 +80,10 @@ namespace AutoMate.VariableEngine.ActionSessions
                 throw new Exception("Missing ActionName");
             if (string.IsNullOrEmpty(SessionName))
                 throw new Exception("Missing SessionName");
-            Dictionary<string, ActionSessionItem> Sessions = m_ActionSessionNames[ActionName];
-            ActionSessionItem ActionSessionItem = Sessions[SessionName];
+            Dictionary<string, ActionSessionItem> Sessions;
+            ActionSessionItem ActionSessionItem;
+            if (!m_ActionSessionNames.TryGetValue(ActionName, out Sessions) || !Sessions.TryGetValue(SessionName, out ActionSessionItem))
+                return null;
             return ActionSessionItem.theActionSession;
         }
     }

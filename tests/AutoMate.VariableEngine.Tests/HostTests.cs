@@ -19,7 +19,6 @@ namespace AutoMate.VariableEngine.Tests
             var other = NewEngine();
             Engine.AddActionSession("act", 1, session);
             Engine.AddActionSession("act", 2, new NamedSession("s2"));
-            other.Shutdown();
 
             Assert.True(Engine.DoesActionSessionExist("act", "s1"));
             Assert.Same(session, Engine.RetrieveActionSession("act", "s1"));
@@ -28,6 +27,7 @@ namespace AutoMate.VariableEngine.Tests
             Assert.False(Engine.DoesActionSessionExist("act", "s2"));
             Assert.Equal("Missing ActionName", Assert.ThrowsAny<System.Exception>(() => Engine.DoesActionSessionExist("", "s1")).Message);
             Assert.Equal("Missing SessionName", Assert.ThrowsAny<System.Exception>(() => Engine.RetrieveActionSession("act", null)).Message);
+            other.Shutdown();
         }
 
         [Fact]
