@@ -92,7 +92,7 @@ namespace AutoMate.VariableEngine
         /// This property returns the error code for the exception. 
         /// </summary>
         public int Code { get; protected set; }
-        public VariableEngineGeneralException(int Code) : this(string.Empty, ExceptionErrorCodes.Unknown, null) { }
+        public VariableEngineGeneralException(int Code) : this(string.Empty, Code, null) { }
         public VariableEngineGeneralException(string Message, ExceptionErrorCodes Code) : this(Message, Code, null) { }
         public VariableEngineGeneralException(string Message, int Code, Exception Inner) : base(Message, Inner) { this.Code = Code; }
         public VariableEngineGeneralException(string Message, ExceptionErrorCodes Code, Exception Inner) : base(Message, Inner) { this.Code = (int)Code; }
@@ -164,7 +164,7 @@ namespace AutoMate.VariableEngine
     {
         public string VariableName { get; private set; }
         public VariableEngineBadTypeException(string VariableName, string Message) : base(Message, ExceptionErrorCodes.SyntaxErrorWrongType) { this.VariableName = VariableName; }
-        public VariableEngineBadTypeException(string Message) : base(string.Format(Message), ExceptionErrorCodes.SyntaxErrorWrongType) { }
+        public VariableEngineBadTypeException(string Message) : base(Message, ExceptionErrorCodes.SyntaxErrorWrongType) { }
         public VariableEngineBadTypeException() : base(AutoMate.Resources.VariableEngine.R.SyntaxErrorWrongType, ExceptionErrorCodes.SyntaxErrorWrongType) { }
     }
 
