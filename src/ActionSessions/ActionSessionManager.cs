@@ -69,8 +69,8 @@ namespace AutoMate.VariableEngine.ActionSessions
             if (string.IsNullOrEmpty(SessionName))
                 throw new Exception("Missing SessionName");
 
-            Dictionary<string, ActionSessionItem> Sessions = m_ActionSessionNames[ActionName];
-            return Sessions.Remove(SessionName);
+            Dictionary<string, ActionSessionItem> Sessions;
+            return m_ActionSessionNames.TryGetValue(ActionName, out Sessions) && Sessions.Remove(SessionName);
         }
 
         public ActionSession RetrieveActionSession(string ActionName,

@@ -25,6 +25,7 @@ namespace AutoMate.VariableEngine.Tests
             Assert.True(Engine.RemoveActionSession("act", "s1"));
             Engine.RemoveActionSession("act", Engine.RetrieveActionSession("act", "s2"));
             Assert.False(Engine.DoesActionSessionExist("act", "s2"));
+            Assert.False(Engine.RemoveActionSession("never", "s1"));
             Assert.Equal("Missing ActionName", Assert.ThrowsAny<System.Exception>(() => Engine.DoesActionSessionExist("", "s1")).Message);
             Assert.Equal("Missing SessionName", Assert.ThrowsAny<System.Exception>(() => Engine.RetrieveActionSession("act", null)).Message);
             other.Shutdown();
