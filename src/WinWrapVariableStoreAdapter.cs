@@ -478,7 +478,7 @@ namespace AutoMate.VariableEngine
         // CC-1250
         public override void RegisterVBAReference(string ReferenceString)
         {
-            string Reference = ReferenceString.Trim().Substring(12, ReferenceString.Length - 12);
+            string Reference = ReferenceString.Trim().Substring(12);
             if (!WinWrapEngine.AddExtensionWithEvents(Reference, null))
             {
                 if (!WinWrapEngine.AddExtension(Reference, null))
@@ -678,6 +678,7 @@ namespace AutoMate.VariableEngine
                         var errorMessage = "Dataset \"" + variableName + "\" cannot be populated.";
                         throw new VariableEngineSyntaxErrorException(errorMessage, null);
                     }
+                    throw;
                 }
 
                 // CC-2418: Catch type mismatch exceptions

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using AutoMate.Interpreter.API;
 using AutoMate.Utilities.v11;
 using AutoMate.VariableEngine;
@@ -11,6 +12,11 @@ namespace AutoMate.VariableEngine.Tests
 {
     public class ScriptTests : EngineTestBase
     {
+        public class FailingAutomation
+        {
+            public void Fail() => throw new COMException("Automation error", -2146818197);
+        }
+
         public ScriptTests()
         {
             Engine.CreateVariable("n", 7);
@@ -43,6 +49,8 @@ namespace AutoMate.VariableEngine.Tests
             Assert.Throws<VariableEngineSyntaxErrorException>(() => Engine.EvaluateExpression("n +"));
             Assert.Contains("'nobody'", Assert.Throws<VariableEngineVarDoesNotExistException>(() => Engine.EvaluateExpression("nobody + 1")).Message);
             Assert.Throws<VariableEngineOperatorOperandMismatchException>(() => Engine.EvaluateExpression("n + \"abc\""));
+            Engine.CreateAssemblyReferenceVariable("automation", new FailingAutomation(), new VariableCatalogEntryParameters());
+            Assert.Throws<COMException>(() => Engine.ExecuteScript("Sub Main\r\n  automation.Fail\r\nEnd Sub"));
         }
 
         [Fact]
@@ -115,6 +123,7 @@ namespace AutoMate.VariableEngine.Tests
         public void ReferencesAreAddedWhenTheirAssemblyLoads()
         {
             Engine.RegisterVBAReference("'#Reference System.Xml");
+            Engine.RegisterVBAReference(" '#Reference System.Data ");
 
             Assert.Throws<VariableEngineScriptExtensionCannotBeAddedException>(() => Engine.RegisterVBAReference("'#Reference No.Such.Assembly"));
         }
