@@ -145,7 +145,7 @@ namespace AutoMate.VariableEngine
 
             if (string.Equals("CurrentRow", name, StringComparison.CurrentCultureIgnoreCase))
                 {
-                _currentRow = Convert.ToInt32(newValue);
+                SetCurrentRow(Convert.ToInt32(newValue));
                 }
             else if (rowIndex >= 0 && rowIndex < _theTable.Rows.Count)
                 {
@@ -243,7 +243,7 @@ namespace AutoMate.VariableEngine
                             returnValue = theRow[colIndex];
                             }
                         else
-                            throw new VariableEngineIndexOutOfRangeException(Properties.Name, rowIndex != null ? rowIndex[0] : 0);
+                            throw new VariableEngineIndexOutOfRangeException(Properties.Name, rowIndex?.Length > 0 ? rowIndex[0] : 0);
                         }
                     }
                 }

@@ -653,7 +653,7 @@ namespace AutoMate.VariableEngine
                                     {
                                     int[] indexes = new int[theArray.Rank];
                                     for (int rank = 0; rank < theArray.Rank; rank++)
-                                        indexes[rank] = 1;
+                                        indexes[rank] = Math.Min(1, theArray.GetUpperBound(rank));
 
                                     VariableCatalog varCat = (VariableCatalog)theArray.GetValue(indexes);
                                     stringBuilder.AppendLine(varCat.GraphStructure("", Level + 1));

@@ -266,6 +266,7 @@ namespace AutoMate.VariableEngine
                                 else
                                     variableCatalog = (VariableCatalog)variableCatalogArray.GetValue(0, 0, 0);
 
+                                theNewValue = variableCatalog;
                                 correctValueTypeAssigned = true;
                             }
                             catch

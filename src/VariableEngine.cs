@@ -721,6 +721,7 @@ namespace AutoMate.VariableEngine
         public void RedimAutoMateArray(String arrayName, int newSize)
         {
             AutoMateVariableScopeType theScope = AutoMateVariableScopeType.Local;
+            List<int> dimensions = new List<int>();
 
             try
             {
@@ -734,7 +735,6 @@ namespace AutoMate.VariableEngine
                 }
 
                 // fetch any dimensions except the last one, which is the re-dimed one
-                List<int> dimensions = new List<int>();
                 for (int i = 0; i < theArray.Rank; i++) dimensions.Add(theArray.GetLength(i));
 
                 dimensions[dimensions.Count - 1] = newSize;
@@ -783,7 +783,7 @@ namespace AutoMate.VariableEngine
             // raise event to inform about re-dimmed array variable
             var props = m_VariableStoreAdapter.GetVariablePropertiesOfType(arrayName, theScope, false) ?? 
                         m_VariableStoreAdapter.GetVariablePropertiesOfType(arrayName, AutoMateVariableScopeType.Task, false);
-            if (props != null) RaiseOnArrayRedim(props, new int[]{newSize, 0, 0});
+            if (props != null) RaiseOnArrayRedim(props, dimensions.ToArray());
         }
 
         /// <summary>

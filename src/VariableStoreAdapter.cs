@@ -850,7 +850,7 @@ namespace AutoMate.VariableEngine
                     string index = strIndexes[i].Trim();
                     //Allow variables in array indices. Valid name characters a-Z, _, 0-9 not including as the first character.
                     if (System.Text.RegularExpressions.Regex.IsMatch(index, @"^[a-zA-Z_]+\w*$", System.Text.RegularExpressions.RegexOptions.Compiled))
-                        tmpIndexes[i] = System.Convert.ToInt16(GetVariableValueObject(index));
+                        tmpIndexes[i] = System.Convert.ToInt32(GetVariableValueObject(index));
                     else
                         tmpIndexes[i] = int.Parse(index);
                 }

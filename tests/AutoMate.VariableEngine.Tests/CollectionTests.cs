@@ -18,13 +18,19 @@ namespace AutoMate.VariableEngine.Tests
             Engine.SetVariableValue("arr(1)", "x");
             Engine.CreateArray("grid", new object[2, 4]);
             Engine.RedimAutoMateArray("arr", 5);
+            Engine.RedimAutoMateArray("grid", 6);
 
             Assert.Equal("x", Engine.EvaluateExpression("arr(1)"));
-            Assert.Equal(new[] { new[] { 3 }, new[] { 2, 4 }, new[] { 5, 0, 0 } }, createdDims);
+            Assert.Equal(new[] { new[] { 3 }, new[] { 2, 4 }, new[] { 5 }, new[] { 2, 6 } }, createdDims);
             Assert.Equal(4, Engine.GetArrayUpperBound("arr", 0));
             Assert.Equal(0, Engine.GetArrayLowerBound("arr", 0));
             Assert.Equal(2, Engine.GetArrayDimensions("grid"));
             Assert.Equal("x", Engine.GetVariableValueString("arr(1)"));
+
+            Engine.CreateArray("big", new[] { 40000 });
+            Engine.CreateVariable("i", 39999);
+            Engine.SetVariableValue("big(i)", "far");
+            Assert.Equal("far", Engine.GetVariableValueObject("big(i)"));
         }
 
         [Fact]
@@ -48,11 +54,14 @@ namespace AutoMate.VariableEngine.Tests
             Engine.SetVariableValue("s.f", "F");
             Engine.SetVariableValue("s.g(2)", "G");
             Engine.SetVariableValue("rows(1).f", "R");
+            Engine.CreateStructure("copy", new[] { "f" }, null, new VariableCatalogEntryParameters());
+            Engine.SetVariableValue("copy", new object[] { Engine.GetVariableValueObject("s") });
 
             Assert.Equal(new[] { "f" }, fields);
             Assert.Equal("F", Engine.EvaluateExpression("s.f"));
             Assert.Equal("G", Engine.EvaluateExpression("s.g(2)"));
             Assert.Equal("R", Engine.EvaluateExpression("rows(1).f"));
+            Assert.Equal("F", Engine.EvaluateExpression("copy.f"));
             Assert.Throws<VariableEngineInternalException>(() => Engine.CreateStructure("bad", new[] { "" }, null, new VariableCatalogEntryParameters()));
         }
 
@@ -76,6 +85,10 @@ namespace AutoMate.VariableEngine.Tests
             Assert.Equal(0, Engine.GetDatasetVariableValue("none").Tables[0].Columns.Count);
             Assert.Throws<VariableEngineIndexOutOfRangeException>(() => Engine.EvaluateExpression("ds(5).Name"));
             Assert.Throws<VariableEngineVarDoesNotExistException>(() => Engine.EvaluateExpression("ds.Nope"));
+            Assert.Throws<VariableEngineIndexOutOfRangeException>(() => Engine.SetVariableValue("ds.CurrentRow", 3));
+            Assert.Equal("b", Engine.EvaluateExpression("ds.Name"));
+            var catalog = (DatasetVariableCatalog)Engine.GetVariableValueObject("ds");
+            Assert.Throws<VariableEngineIndexOutOfRangeException>(() => catalog.GetVariableValueObject("Name", new int[0]));
         }
 
         [Fact]

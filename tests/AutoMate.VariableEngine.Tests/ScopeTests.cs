@@ -118,6 +118,7 @@ namespace AutoMate.VariableEngine.Tests
         {
             Engine.CreateStructure("s", new[] { "f" }, null, new VariableCatalogEntryParameters());
             Engine.CreateStructure("rows", new[] { "f" }, new[] { 2 }, new VariableCatalogEntryParameters());
+            Engine.CreateStructure("grid", new[] { "f" }, new[] { 2, 1 }, new VariableCatalogEntryParameters());
 
             var all = Engine.RecurseVariablePropertiesInScope(AutoMateVariableScopeType.Local);
             var properties = Engine.GetVariablePropertiesForVariableName("s");
